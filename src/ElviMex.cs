@@ -314,7 +314,7 @@ namespace LanroNo
         WebDescription("Enter the maximum number of posts to be displayed")
         ]
         public int NbrItems { get { return (this._NbrItems); } set { this._NbrItems = value; } }
-        public override System.Web.UI.WebControls.WebParts.EditorPartCollection CreateEditorParts()
+        public virtual System.Web.UI.WebControls.WebParts.EditorPartCollection CreateEditorParts()
         {
             System.Collections.ArrayList arrayList = new System.Collections.ArrayList();
             MyEditor myEditor = new MyEditor();
@@ -1173,7 +1173,7 @@ namespace LanroNo
                                                     }
                                                     int iSep = extraColumnValue.IndexOf(";#");
                                                     if (iSep > 0) extraColumnValue = extraColumnValue.Substring(iSep + 2);
-                                                    if (!String.IsNullOrEmpty(myFooter)) myFooter += " | ";
+                                                    if (!String.IsNullOrEmpty(extras)) extras += " | ";
                                                     if (state.extraColumns[cle] == "LikesCount")
                                                     {
                                                         if (settings.SPVersion >= 15)

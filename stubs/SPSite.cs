@@ -1,0 +1,45 @@
+// Stand-in for SharePoint's SPSite: a site collection of the content file.
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Microsoft.SharePoint
+{
+    public class SPSite : IDisposable
+    {
+        internal XElement element;
+        string path;
+
+        internal SPSite(XElement element, string path)
+        {
+            this.element = element;
+            this.path = path;
+        }
+
+        public SPSite(string requestUrl)
+        {
+            element = Content.Farm.Elements("site").Where(s => Content.IsUnder(requestUrl, Content.Value(s, "url")))
+                .OrderByDescending(s => Content.Value(s, "url").Length).FirstOrDefault();
+            if (element == null)
+                throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
+            path = Uri.UnescapeDataString(new Uri(requestUrl).AbsolutePath);
+        }
+
+        public string Url { get { return Content.Value(element, "url"); } }
+
+        public SPWeb OpenWeb()
+        {
+            XElement web = element.Descendants("web").Where(w => Content.IsUnder(path, Content.Value(w, "url")))
+                .OrderByDescending(w => Content.Value(w, "url").Length).FirstOrDefault();
+            return new SPWeb(this, web ?? element.Element("web"));
+        }
+
+        public SPWeb OpenWeb(Guid id)
+        {
+            return new SPWeb(this, element.Descendants("web").First(w => new Guid(Content.Value(w, "id")) == id));
+        }
+
+        public void Dispose() { }
+    }
+}
