@@ -1,6 +1,7 @@
 // Stand-in for SharePoint's content database: the farm's site collections, webs, lists, items and
 // users, read from the XML file that the site's appSetting SharePointContent names, once per request.
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -37,6 +38,12 @@ namespace Microsoft.SharePoint
         {
             root = root.TrimEnd('/');
             return path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase);
+        }
+
+        // The site or web whose URL is the longest one that the path falls under.
+        public static XElement Longest(IEnumerable<XElement> elements, string path)
+        {
+            return elements.Where(e => IsUnder(path, Value(e, "url"))).OrderByDescending(e => Value(e, "url").Length).FirstOrDefault();
         }
     }
 }

@@ -80,7 +80,7 @@ namespace Microsoft.SharePoint
                 string topic = Content.Value(item, "ParentFolderId");
                 if (string.IsNullOrEmpty(topic))
                     return id + ";#" + ServerRelativeUrl + "/" + Content.Value(item, "Title");
-                return id + ";#" + FieldValue(GetItemById(int.Parse(topic)).element, "FileRef").Split('#')[1] + "/" + id + "_.000";
+                return id + ";#" + ServerRelativeUrl + "/" + Content.Value(GetItemById(int.Parse(topic)).element, "Title") + "/" + id + "_.000";
             }
             return Content.Value(item, name);
         }

@@ -19,8 +19,7 @@ namespace Microsoft.SharePoint
 
         public SPSite(string requestUrl)
         {
-            element = Content.Farm.Elements("site").Where(s => Content.IsUnder(requestUrl, Content.Value(s, "url")))
-                .OrderByDescending(s => Content.Value(s, "url").Length).FirstOrDefault();
+            element = Content.Longest(Content.Farm.Elements("site"), requestUrl);
             if (element == null)
                 throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
             path = Uri.UnescapeDataString(new Uri(requestUrl).AbsolutePath);
@@ -30,9 +29,7 @@ namespace Microsoft.SharePoint
 
         public SPWeb OpenWeb()
         {
-            XElement web = element.Descendants("web").Where(w => Content.IsUnder(path, Content.Value(w, "url")))
-                .OrderByDescending(w => Content.Value(w, "url").Length).FirstOrDefault();
-            return new SPWeb(this, web ?? element.Element("web"));
+            return new SPWeb(this, Content.Longest(element.Descendants("web"), path) ?? element.Element("web"));
         }
 
         public SPWeb OpenWeb(Guid id)
