@@ -11,6 +11,13 @@ namespace LanroNo.Tests
     public class Site
     {
         static readonly string example = FindExample();
+
+        // Each application keeps watching its folder through inotify, and the user's 128 instances run out
+        // long before the tests' applications do; nothing here changes a file that a running application must see.
+        static Site()
+        {
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
+        }
         readonly string folder;
         readonly Host host;
 
