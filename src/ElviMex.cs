@@ -1775,7 +1775,6 @@ namespace LanroNo
                         {
                             dmp += "<li>Extra Column " + cle + "=" + xc;
                         }
-                        xc = xc.Replace(" ", "_x0020_");
                         if (xc.Contains(":") && xc.Contains("{"))
                         {
                             int posc = xc.IndexOf(":");
@@ -1783,6 +1782,7 @@ namespace LanroNo
                             xc = xc.Substring(0, posc);
                             if (trace) dmp += "|format=" + state.extraFormat[cle];
                         }
+                        xc = xc.Replace(" ", "_x0020_");
                         state.query.ViewFields += "<FieldRef Name='" + xc + "' Nullable='TRUE' />";
                         state.extraColumns[cle] = xc;
                     }

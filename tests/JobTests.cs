@@ -71,9 +71,9 @@ namespace LanroNo.Tests
         [Fact]
         public void Footer_shows_extra_columns_likes_site_list_and_replies()
         {
-            string html = Site.Render("ExtraColumn=\"Category;DueDate:{0:dd.MM.yyyy}\" ShowLikes=\"true\" ShowReplies=\"true\" ShowSiteName=\"true\" "
+            string html = Site.Render("ExtraColumn=\"Category;Due Date:{0:dd MMM yyyy}\" ShowLikes=\"true\" ShowReplies=\"true\" ShowSiteName=\"true\" "
                 + "ShowListName=\"true\" ShowPresence=\"false\" NbrItems=\"9\"");
-            Assert.Contains("Facilities | 15.01.2027 | Bob Stone | <a href='/' title='go to the Site..'>Intranet</a> | General Discussion | ", html);
+            Assert.Contains("Facilities | 15 Jan 2027 | Bob Stone | <a href='/' title='go to the Site..'>Intranet</a> | General Discussion | ", html);
             Assert.Contains("General | <IMG src='/_layouts/15/images/LikeFull.11x11x32.png' title='Likes'> 3 | Ann Lee", html);
             Assert.Matches("Ann Lee \\| .*? \\| <nobr>Replies: 2</nobr></div>", html);
         }
