@@ -521,7 +521,7 @@ namespace LanroNo
                 }
                 else
                 {
-                    state.mySite = new SPSite(siteColl);
+                    state.mySite = new SPSite(siteColl, SPContext.Current.Site.UserToken);
                 }
                 using (SPWeb myWeb = state.mySite.OpenWeb())
                 {
@@ -531,7 +531,8 @@ namespace LanroNo
                     int cacheDuration = settings.owner._CacheDuration;
                     string AECacheDur = ConfigurationSettings.AppSettings["AEDU_CacheDuration"];
                     if (!string.IsNullOrEmpty(AECacheDur)) cacheDuration = int.Parse(AECacheDur);
-                    cacheKey = "AEDiscussion" + settings.owner.ID + siteColl;
+                    SPUser viewer = SPContext.Current.Web.CurrentUser;
+                    cacheKey = "AEDiscussion" + settings.owner.ID + siteColl + (viewer == null ? "" : viewer.LoginName) + state.query.Webs + state.query.Lists + state.query.Query + state.query.ViewFields + state.query.RowLimit;
                     if (HttpContext.Current.Cache[cacheKey] == null || cacheDuration == 0)
                     {
                         if (HttpContext.Current.Cache[cacheKey] != null)
@@ -955,7 +956,7 @@ namespace LanroNo
                                         }
                                     }
 
-                                    if (settings.owner.trace) settings.owner.dmp += "<li>Author=" + pUser;
+                                    if (settings.owner.trace) settings.owner.dmp += "<li>Author=" + HttpUtility.HtmlEncode(pUser);
                                     // get User ID
                                     string[] userArray = pUser.Split(';');
                                     int userID = int.Parse(userArray[0]);
@@ -998,7 +999,7 @@ namespace LanroNo
                                                     SPUser oUser = myWeb.SiteUsers.GetByID(userID);
                                                     userAccount = oUser.LoginName;
                                                     email = oUser.Email;
-                                                    if (settings.owner.trace) settings.owner.dmp += "<br>UserInfo=" + userAccount + "|" + email;
+                                                    if (settings.owner.trace) settings.owner.dmp += "<br>UserInfo=" + HttpUtility.HtmlEncode(userAccount + "|" + email);
                                                 }
                                                 else
                                                 {
@@ -1013,24 +1014,24 @@ namespace LanroNo
                                                             //Get the Picture
                                                             if (siteColl == "current")
                                                             {
-                                                                SPSite mySite = new SPSite(siteUrl);
-                                                                SPWeb myWebRoot = mySite.OpenWeb();
-                                                                SPList siteUsers = myWebRoot.SiteUserInfoList;
-                                                                SPListItem userItem = siteUsers.Items.GetItemById(userID);
-                                                                pictureURL = (string)userItem["Picture"];
-                                                                email = (string)userItem["EMail"];
-
-                                                                myWebRoot.Dispose();
-                                                                mySite.Dispose();
+                                                                using (SPSite mySite = new SPSite(siteUrl))
+                                                                using (SPWeb myWebRoot = mySite.OpenWeb())
+                                                                {
+                                                                    SPList siteUsers = myWebRoot.SiteUserInfoList;
+                                                                    SPListItem userItem = siteUsers.Items.GetItemById(userID);
+                                                                    pictureURL = (string)userItem["Picture"];
+                                                                    email = (string)userItem["EMail"];
+                                                                }
                                                             }
                                                             else
                                                             {
-                                                                SPWeb myWebRoot = state.mySite.OpenWeb();
-                                                                SPList siteUsers = myWebRoot.SiteUserInfoList;
-                                                                SPListItem userItem = siteUsers.Items.GetItemById(userID);
-                                                                pictureURL = (string)userItem["Picture"];
-                                                                email = (string)userItem["EMail"];
-                                                                myWebRoot.Dispose();
+                                                                using (SPWeb myWebRoot = state.mySite.OpenWeb())
+                                                                {
+                                                                    SPList siteUsers = myWebRoot.SiteUserInfoList;
+                                                                    SPListItem userItem = siteUsers.Items.GetItemById(userID);
+                                                                    pictureURL = (string)userItem["Picture"];
+                                                                    email = (string)userItem["EMail"];
+                                                                }
                                                             }
                                                         });
 
@@ -1051,7 +1052,7 @@ namespace LanroNo
                                                         }
                                                         if (settings.owner.trace)
                                                         {
-                                                            settings.owner.dmp += "<li>fetched User Data from cache for user " + cacheKey + "=" + uc;
+                                                            settings.owner.dmp += "<li>fetched User Data from cache for user " + cacheKey + "=" + HttpUtility.HtmlEncode(uc);
                                                         }
                                                     }
                                                 }
@@ -1096,7 +1097,7 @@ namespace LanroNo
                                                     }
                                                 }
                                                 myItem += "<td class=AEDUpicture rowspan=2 valign=top style='" + myIndent + "width:" + picH + "px'>";
-                                                myItem += "<img style='" + HttpUtility.HtmlAttributeEncode(settings.imageStyle) + "padding:2px;" + HttpUtility.HtmlAttributeEncode(settings.pictureStyle) + "' width=" + picH + " src='" + pictureURL + "' title='" + atcontrol + "'></td>";
+                                                myItem += "<img style='" + HttpUtility.HtmlAttributeEncode(settings.imageStyle) + "padding:2px;" + HttpUtility.HtmlAttributeEncode(settings.pictureStyle) + "' width=" + picH + " src='" + HttpUtility.HtmlAttributeEncode(pictureURL) + "' title='" + HttpUtility.HtmlAttributeEncode(atcontrol) + "'></td>";
 
                                             }
                                             catch (Exception ex)
@@ -1135,7 +1136,7 @@ namespace LanroNo
                                     if (!String.IsNullOrEmpty(settings.icon))
                                     {
                                         int iconV = 4;
-                                        string icon = settings.icon;
+                                        string icon = settings.optionsFromUrl ? HttpUtility.HtmlEncode(settings.icon) : settings.icon;
                                         if (settings.icon.StartsWith("fa-"))
                                         {
                                             icon = "<i class='fa " + HttpUtility.HtmlAttributeEncode(settings.icon) + "' style='font-size:" + settings.iconSize + "px;color:" + HttpUtility.HtmlAttributeEncode(settings.iconColor) + "'></i>";
@@ -1226,14 +1227,14 @@ namespace LanroNo
                                         if (myFooter != "") myFooter += " | ";
                                         if (settings.owner._ShowPresence)
                                         {
-                                            string img = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('" + email + "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" id=\"AEDU_pawn" + state.count + "_" + email + "\" >&nbsp;</span>";
+                                            string img = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(email)) + "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" id=\"AEDU_pawn" + state.count + "_" + HttpUtility.HtmlAttributeEncode(email) + "\" >&nbsp;</span>";
                                             if (settings.SPVersion >= 15)
                                             {
-                                                img = "<span class='ms-imnSpan'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + state.count + ",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip='" + email + "' showofflinepawn='1'></span></a></span>";
+                                                img = "<span class='ms-imnSpan'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + state.count + ",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip='" + HttpUtility.HtmlAttributeEncode(email) + "' showofflinepawn='1'></span></a></span>";
                                             }
                                             myFooter += img;
                                         }
-                                        myFooter += userName;
+                                        myFooter += HttpUtility.HtmlEncode(userName);
                                     }
                                     if (settings.owner._ShowSiteName)
                                     {
@@ -1362,7 +1363,7 @@ namespace LanroNo
         {
             public int nbrPostItems, more;
             public Pictures showPictures;
-            public bool detailViewPopup, ctrace, featuredOnTop, linkList, unicodeUrl;
+            public bool detailViewPopup, ctrace, featuredOnTop, linkList, unicodeUrl, optionsFromUrl;
             public string imageStyle, icon, titleStyle, bodyStyle, itemStyle, pictureStyle, footerStyle, dialogWidth, detailView, authorField, dateField;
             public bool extrasRight;
             public int indentation;
@@ -1406,6 +1407,7 @@ namespace LanroNo
                 {
                     if (settings.owner.trace) settings.owner.dmp += "<li>adding Sitecoll:" + sitecoll.Url;
                     siteCollections.Add(sitecoll.Url);
+                    sitecoll.Dispose();
                 }
             }
         }
@@ -1454,6 +1456,7 @@ namespace LanroNo
                 if (HttpContext.Current.Request.QueryString["options"] != null)
                 {
                     opt = HttpContext.Current.Request.QueryString["options"];
+                    settings.optionsFromUrl = true;
                 }
                 if (HttpContext.Current.Request.QueryString["pictures"] != null)
                 {
@@ -1991,7 +1994,7 @@ namespace LanroNo
                 }
                 if (more2 > 0 && HttpContext.Current.Request.QueryString["AEDRshow"] == null)
                 {
-                    lit += " <a href='" + HttpUtility.HtmlAttributeEncode(state.pageUrl) + "?AEDRshow=" + more2 + "'>" + HttpUtility.HtmlEncode(moreText) + "</a>";
+                    lit += " <a href='" + HttpUtility.HtmlAttributeEncode(state.pageUrl) + (state.pageUrl.Contains("?") ? "&amp;" : "?") + "AEDRshow=" + more2 + "'>" + HttpUtility.HtmlEncode(moreText) + "</a>";
                 }
                 if (lit.Contains("[addnewitem"))
                 {

@@ -56,6 +56,13 @@ namespace Microsoft.SharePoint
             return contributors.Split(';').Contains(ParentWeb.CurrentUser.LoginName);
         }
 
+        // A list that names its readers is read by them and the system account alone.
+        internal bool CanRead(string login)
+        {
+            string readers = Content.Value(element, "readers");
+            return readers == null || login == SPSite.SystemAccount || readers.Split(';').Contains(login);
+        }
+
         public SPListItem GetItemById(int id)
         {
             return Items.GetItemById(id);

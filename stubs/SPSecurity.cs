@@ -1,13 +1,28 @@
-// Stand-in for SharePoint's SPSecurity: there is no other account here, so the code runs as it is.
+// Stand-in for SharePoint's SPSecurity: code run with elevated privileges opens site collections as the
+// system account, which reads every list.
+using System;
+
 namespace Microsoft.SharePoint
 {
     public static class SPSecurity
     {
         public delegate void CodeToRunElevated();
 
+        [ThreadStatic]
+        internal static bool elevated;
+
         public static void RunWithElevatedPrivileges(CodeToRunElevated secureCode)
         {
-            secureCode();
+            bool outer = elevated;
+            elevated = true;
+            try
+            {
+                secureCode();
+            }
+            finally
+            {
+                elevated = outer;
+            }
         }
     }
 }

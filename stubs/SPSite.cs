@@ -1,4 +1,5 @@
-// Stand-in for SharePoint's SPSite: a site collection of the content file.
+// Stand-in for SharePoint's SPSite: a site collection of the content file, opened as the current user,
+// as the system account in elevated code, or as the user whose token it is given.
 using System;
 using System.IO;
 using System.Linq;
@@ -8,7 +9,9 @@ namespace Microsoft.SharePoint
 {
     public class SPSite : IDisposable
     {
+        internal const string SystemAccount = "SHAREPOINT\\system";
         internal XElement element;
+        internal string login = Content.Value(Content.Farm, "currentUser");
         string path;
 
         internal SPSite(XElement element, string path)
@@ -23,7 +26,15 @@ namespace Microsoft.SharePoint
             if (element == null)
                 throw new FileNotFoundException("The site " + requestUrl + " could not be found in the Web application.");
             path = Uri.UnescapeDataString(new Uri(requestUrl).AbsolutePath);
+            if (SPSecurity.elevated) login = SystemAccount;
         }
+
+        public SPSite(string requestUrl, SPUserToken userToken) : this(requestUrl)
+        {
+            login = userToken.login;
+        }
+
+        public SPUserToken UserToken { get { return new SPUserToken { login = login }; } }
 
         public string Url { get { return Content.Value(element, "url"); } }
 
@@ -38,5 +49,10 @@ namespace Microsoft.SharePoint
         }
 
         public void Dispose() { }
+    }
+
+    public class SPUserToken
+    {
+        internal string login;
     }
 }

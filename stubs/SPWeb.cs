@@ -80,6 +80,7 @@ namespace Microsoft.SharePoint
                 foreach (SPList list in new SPWeb(Site, web).Lists.Values)
                 {
                     if (template != null ? Content.Value(list.element, "template") != template : !ids.Contains(list.ID)) continue;
+                    if (!list.CanRead(Site.login)) continue;
                     items.AddRange(list.element.Elements("item").Select(i => new KeyValuePair<SPList, XElement>(list, i)));
                 }
             }

@@ -47,8 +47,12 @@ namespace LanroNo.Tests
         [Fact]
         public void Author_pictures_come_from_the_users_account()
         {
-            string html = Site.Render("ShowPictures=\"Author\" NbrItems=\"1\"");
-            Assert.Contains("src='/_layouts/15/userphoto.aspx?size=S&accountname=contoso\\ann' title='Ann Lee'", html);
+            Site site = new Site("ShowPictures=\"Author\" NbrItems=\"1\"");
+            site.ChangeContent(content => content.Replace("Ann Lee", "Ann O'Lee").Replace("ann@contoso.example", "ann.o'lee@contoso.example"));
+            string html = site.Render();
+            Assert.Contains("src='/_layouts/15/userphoto.aspx?size=S&amp;accountname=contoso\\ann' title='Ann O&#39;Lee'", html);
+            Assert.Contains("sip='ann.o&#39;lee@contoso.example'", html);
+            Assert.Contains("Ann O&#39;Lee | ", html);
         }
 
         [Fact]
@@ -81,9 +85,12 @@ namespace LanroNo.Tests
         [Fact]
         public void Several_site_collections_merge_newest_first()
         {
-            string html = Site.Render("SiteName=\"http://intranet;http://intranet/sites/hr\" NbrItems=\"5\"");
+            Site site = new Site("SiteName=\"http://intranet;http://intranet/sites/hr\" NbrItems=\"5\"");
+            string html = site.Render();
             InOrder(html, "I will bring", "The portal project starts", "The north car park", "Please enter your holidays", "Agreed, and the team sites");
             Assert.DoesNotContain("The search is much faster", html);
+            site.ChangeContent(content => content.Replace("Lists/HR Questions\"", "Lists/HR Questions\" readers=\"i:0#.w|contoso\\dana\""));
+            Assert.DoesNotContain("Please enter your holidays", site.Render());
         }
 
         [Fact]
@@ -102,12 +109,13 @@ namespace LanroNo.Tests
         [Fact]
         public void Report_mode_takes_its_settings_from_the_query_string()
         {
-            string html = Site.Render("NbrItems=\"5\"", "wp=1&count=1&list=team/Projects%20Forum&pictures=3&more=2&options=dialogwidth=600");
+            string html = Site.Render("NbrItems=\"5\"", "wp=1&count=1&list=team/Projects%20Forum&pictures=3&more=2&options=dialogwidth=600|icon=Q%26A");
             Assert.Equal(1, Count(html, "class=AEDUbody"));
             Assert.Contains("src='/team/SiteAssets/team.png'", html);
             Assert.Contains("I will... <a class=AEDUlink", html);
             Assert.Contains("SP.UI.ModalDialog.showModalDialog({url:'http://intranet/team/Lists/Projects Forum/Flat.aspx?", html);
             Assert.Contains(" ,width:600, title:'Discussion'", html);
+            Assert.Contains("padding-top:4px'>Q&amp;A</td>", html);
         }
 
         [Fact]
@@ -122,6 +130,14 @@ namespace LanroNo.Tests
             }
             Assert.Contains("I will bring the mock-ups.", cached.Render());
             Assert.Contains("Changed.", uncached.Render());
+            Assert.Contains("The north car park", cached.Render("wp=1&list=http://intranet/Lists/General%20Discussion"));
+
+            Site shared = new Site("CacheDuration=\"5\" NbrItems=\"1\"");
+            Func<string, string> bobsForum = content => content.Replace("Lists/Projects Forum\"", "Lists/Projects Forum\" readers=\"i:0#.w|contoso\\bob\"");
+            shared.ChangeContent(content => bobsForum(content).Replace("currentUser=\"i:0#.w|contoso\\ann\"", "currentUser=\"i:0#.w|contoso\\bob\""));
+            Assert.Contains("I will bring the mock-ups.", shared.Render());
+            shared.ChangeContent(bobsForum);
+            Assert.DoesNotContain("I will bring the mock-ups.", shared.Render());
         }
 
         [Fact]
