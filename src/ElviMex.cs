@@ -616,9 +616,9 @@ namespace LanroNo
                             bool skipRow = false;
                             if (settings.owner._OnlyOnePostPerList)
                             {
-                                for (int j = 0; j < state.Disco.Count; j++)
+                                for (int j = 0; j < state.shownLists.Count; j++)
                                 {
-                                    if (iList.ParentWebUrl + "/" + iList.Title == (string)state.Disco[j])
+                                    if (iList.ParentWebUrl + "/" + iList.Title == (string)state.shownLists[j])
                                     {
                                         if (settings.owner.trace) settings.owner.dmp += "<li>List:duplicate found";
                                         skipRow = true;
@@ -659,12 +659,12 @@ namespace LanroNo
                             {
                                 state.threadTitle = blocTitle;
                             }
-                            string topical = blocTitle;
+                            string topicTitle = blocTitle;
                             if (!skipRow && settings.owner._ShowPosts == Posts.most_recent_per_topic_only)
                             {
-                                for (int j = 0; j < state.Topic.Count; j++)
+                                for (int j = 0; j < state.shownTopics.Count; j++)
                                 {
-                                    if (iList.ParentWebUrl + "/" + iList.Title + "/" + blocTitle == (string)state.Topic[j])
+                                    if (iList.ParentWebUrl + "/" + iList.Title + "/" + blocTitle == (string)state.shownTopics[j])
                                     {
                                         if (settings.owner.trace) settings.owner.dmp += "<li>Topic:duplicate found=" + blocTitle;
                                         skipRow = true;
@@ -745,9 +745,9 @@ namespace LanroNo
                                     state.isListAuthor = iList.DoesUserHavePermissions(SPBasePermissions.AddListItems);
                                     if (settings.featuredOnTop)
                                         if (settings.owner.trace) settings.owner.dmp += "<br>IsFeatured=" + drvPages["IsFeatured"];
-                                    state.Disco.Add(iList.ParentWebUrl + "/" + iList.Title);
+                                    state.shownLists.Add(iList.ParentWebUrl + "/" + iList.Title);
                                     // building topic along parents 
-                                    state.Topic.Add(iList.ParentWebUrl + "/" + iList.Title + "/" + blocTitle);
+                                    state.shownTopics.Add(iList.ParentWebUrl + "/" + iList.Title + "/" + blocTitle);
 
                                     string folderName = "";
                                     state.listAbsUrl = iSite.Url + "/" + iList.RootFolder.Url;
@@ -971,8 +971,8 @@ namespace LanroNo
                                     if (blankTitle && settings.owner._ShowPosts == Posts.threaded)
                                     {
                                         myIndent = "padding-left:" + indent * settings.indentation + "px;";
-                                        if (settings.owner.trace) settings.owner.dmp += "<li>tit=" + topical + "|" + state.threadTitle;
-                                        if (topical == state.threadTitle)
+                                        if (settings.owner.trace) settings.owner.dmp += "<li>tit=" + topicTitle + "|" + state.threadTitle;
+                                        if (topicTitle == state.threadTitle)
                                         {
                                             blocTitle = "";
                                         }
@@ -1078,9 +1078,9 @@ namespace LanroNo
 
                                                 if (!String.IsNullOrEmpty(pictureURL))
                                                 {
-                                                    int posjpeg = pictureURL.IndexOf(",");
-                                                    if (posjpeg > 0)
-                                                        pictureURL = pictureURL.Substring(0, posjpeg);
+                                                    int descriptionPos = pictureURL.IndexOf(",");
+                                                    if (descriptionPos > 0)
+                                                        pictureURL = pictureURL.Substring(0, descriptionPos);
                                                     atcontrol = userName;
                                                 }
                                                 else
@@ -1263,11 +1263,11 @@ namespace LanroNo
                                         if (myFooter != "") myFooter += " | ";
                                         if (settings.owner._ShowTimeDelta)
                                         {
-                                            DateTime utcDiff = SPUtility.GetServerNow(iSite);
-                                            DateTime uDiff = iSite.RegionalSettings.TimeZone.UTCToLocalTime(utcDiff);
-                                            string tmiDiff = SPUtility.TimeDeltaAsString(iDate, uDiff);
-                                            if (tmiDiff == "No Date") tmiDiff = "Today";
-                                            myFooter += tmiDiff;
+                                            DateTime serverNow = SPUtility.GetServerNow(iSite);
+                                            DateTime localNow = iSite.RegionalSettings.TimeZone.UTCToLocalTime(serverNow);
+                                            string timeDelta = SPUtility.TimeDeltaAsString(iDate, localNow);
+                                            if (timeDelta == "No Date") timeDelta = "Today";
+                                            myFooter += timeDelta;
                                         }
                                         else
                                         {
@@ -1393,7 +1393,7 @@ namespace LanroNo
             public string webLCID, newItemUrl, listAbsUrl;
             public bool isListAuthor;
             public string imagePath, pageUrl;
-            public ArrayList Disco, Topic;
+            public ArrayList shownLists, shownTopics;
             public string[] includes;
             public DataView dataView;
             public ArrayList rows;
@@ -1478,7 +1478,7 @@ namespace LanroNo
             settings.linkList = false;
             settings.imageStyle = "";
             string css = "";
-            int more2 = 0;
+            int showMoreCount = 0;
             string moreText = "show more..";
             settings.unicodeUrl = false;
             int refresh = 0;
@@ -1548,7 +1548,7 @@ namespace LanroNo
                         settings.linkList = ov == "1";
                         break;
                     case "more":
-                        more2 = int.Parse(ov);
+                        showMoreCount = int.Parse(ov);
                         break;
                     case "moretext":
                         moreText = ov;
@@ -1939,8 +1939,8 @@ namespace LanroNo
                     state.imagePath = @"/_layouts/15/images/";
                 }
                 state.pageUrl = HttpContext.Current.Request.Url.PathAndQuery;
-                state.Disco = new ArrayList();
-                state.Topic = new ArrayList();
+                state.shownLists = new ArrayList();
+                state.shownTopics = new ArrayList();
                 state.includes = myBlogs.ToLower().Split(';');
                 state.dataView = null;
                 if (settings.ctrace) this.Context.Trace.Write("Discussion Rollup", "OpenWeb");
@@ -1992,9 +1992,9 @@ namespace LanroNo
                     ft = ft.Replace("{time}", string.Format("{0:T}", DateTime.Now));
                     lit += ft;
                 }
-                if (more2 > 0 && HttpContext.Current.Request.QueryString["AEDRshow"] == null)
+                if (showMoreCount > 0 && HttpContext.Current.Request.QueryString["AEDRshow"] == null)
                 {
-                    lit += " <a href='" + HttpUtility.HtmlAttributeEncode(state.pageUrl) + (state.pageUrl.Contains("?") ? "&amp;" : "?") + "AEDRshow=" + more2 + "'>" + HttpUtility.HtmlEncode(moreText) + "</a>";
+                    lit += " <a href='" + HttpUtility.HtmlAttributeEncode(state.pageUrl) + (state.pageUrl.Contains("?") ? "&amp;" : "?") + "AEDRshow=" + showMoreCount + "'>" + HttpUtility.HtmlEncode(moreText) + "</a>";
                 }
                 if (lit.Contains("[addnewitem"))
                 {
