@@ -314,13 +314,13 @@ namespace LanroNo
         WebDescription("Enter the maximum number of posts to be displayed")
         ]
         public int NbrItems { get { return (this._NbrItems); } set { this._NbrItems = value; } }
-        public virtual System.Web.UI.WebControls.WebParts.EditorPartCollection CreateEditorParts()
+        public virtual EditorPartCollection CreateEditorParts()
         {
-            System.Collections.ArrayList arrayList = new System.Collections.ArrayList();
+            ArrayList arrayList = new ArrayList();
             MyEditor myEditor = new MyEditor();
             myEditor.ID = this.ID + "_editorPart";
             arrayList.Add(myEditor);
-            return new EditorPartCollection((ICollection)arrayList);
+            return new EditorPartCollection(arrayList);
         }
         /// <summary>
         /// Define our Field Connection
@@ -780,7 +780,6 @@ namespace LanroNo
                                     if (String.IsNullOrEmpty(folderName))
                                     {
                                         folderName = blocTitle.Replace("&", "");
-                                        folderName = blocTitle.Replace("&", "");
                                         folderName = folderName.Replace("/", "");
                                         folderName = folderName.Replace(@"\", "");
                                         // Strange characters can crash
@@ -792,7 +791,6 @@ namespace LanroNo
                                         folderName = folderName.Replace(":", "");
                                         folderName = folderName.Replace("...", ".");
                                         folderName = folderName.Replace("..", ".");
-                                        folderName = folderName.Replace("\"", "");
                                     }
                                     if (settings.unicodeUrl)
                                     {
